@@ -275,6 +275,28 @@ namespace Lightning.WPF
             }
         }
 
+        /// <summary>
+        /// The configuration data is loaded again first, since LogOut cleared the CompanyId.
+        /// </summary>
+        private async void LogIn_Link_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                await LoadLightningConfigurationDataAsync();
+                await LogIn();
+            }
+            catch (Exception ex)
+            {
+                _ = MessageBox.Show("LogIn " + ex.Message);
+                LoadSettingsPanel();
+            }
+        }
+
+        private void LogOut_Link_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            LogOut();
+        }
+
         private void HelpButton_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // A new HelpPanel each time, so it shows the current company name.

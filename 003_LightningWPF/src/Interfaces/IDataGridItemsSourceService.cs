@@ -3,7 +3,6 @@ using Lightning.WPF.Models;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Lightning.WPF.Extensions;
 
 namespace Lightning.WPF.Interfaces
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using Lightning.WPF.Helpers;
 
 namespace Lightning.WPF.Models;
 

@@ -62,7 +62,7 @@ public class SettingsViewModel : INotifyPropertyChanged
 	{
 		var settings = settingsManagerService.GetSettings();
 
-		OpenAPSolnoRenURL = settings.OpenAPSolnoRenURL;
+		OpenAPSolnoRenURL = settings.OpenAPIServerURL;
 		OpenAPIAppKey = settings.OpenAPIAppKey;
 		DebugMode = settings.DebugMode;
 	}
@@ -73,7 +73,7 @@ public class SettingsViewModel : INotifyPropertyChanged
 		// saving.
 		var settings = settingsManagerService.GetSettings();
 
-		settings.OpenAPSolnoRenURL = OpenAPSolnoRenURL;
+		settings.OpenAPIServerURL = OpenAPSolnoRenURL;
 		settings.OpenAPIAppKey = OpenAPIAppKey;
 		settings.DebugMode = DebugMode;
 

@@ -1,4 +1,3 @@
-using Lightning.WPF.Extensions;
 using System.Text.Json;
 
 namespace Lightning.WPF.Models;

@@ -1,5 +1,3 @@
-using Lightning.WPF.Core.Extensions;
-using Lightning.WPF.DataContexts;
 using Lightning.WPF.Interfaces;
 using Lightning.WPF.Models;
 using System.IO;

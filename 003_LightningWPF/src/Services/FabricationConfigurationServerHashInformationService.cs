@@ -38,7 +38,7 @@ namespace Lightning.WPF.Services
                 string encodedFileGroupName = HttpUtility.UrlEncode(fileGroupName);
                 string encodedCompanyId = HttpUtility.UrlEncode(companyId);
                 string url = lightningAPIServerURL + "/api/filemetadata?companyGuid=" + encodedCompanyId + "&fileGroupName=" + encodedFileGroupName;
-                List<FileMetadata_GET> fileMetadata = await networkService.MakeNetworkRequestAsync<List<FileMetadata_GET>>(url: url, method: HttpMethod.Get);
+                List<FileMetadata_GET> fileMetadata = await networkService.MakeNetworkRequestAsync<List<FileMetadata_GET>>(requestUri: url, httpMethod: HttpMethod.Get);
                 List<ServerHashInfo> apiResponseAsServerInfo = new List<ServerHashInfo>();
                 if (fileMetadata != null && fileMetadata.Any())
                     foreach (var meta in fileMetadata)

@@ -81,7 +81,7 @@ namespace Lightning.WPF.Services
             try
             {
                 string requestUri = $"{lightningConfigurationData.LightningApiUrl}/api/file/metadata?activityEventId={activityEventId}&activityDefinitionId={activityDefinitionId}";
-                await _networkService.MakeNetworkRequestAsync<string>(requestUri, method: HttpMethod.Post, fileMetadata);
+                await _networkService.MakeNetworkRequestAsync<string>(requestUri, httpMethod: HttpMethod.Post, fileMetadata);
             }
             catch (Exception exc)
             {

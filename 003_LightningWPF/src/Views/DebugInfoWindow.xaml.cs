@@ -27,7 +27,7 @@ namespace Lightning.WPF.Views
             this.record = record;
             this.logger = logger;
 
-            debugInfoService = new DebugInfoService(fabricationConfigurationPathsService: new FabricationConfigurationPathsService(new FabricationConfigurationFileParsingService(logger), logger: logger), fabricationConfigurationLocalHashInformationService:  new FabricationConfigurationLocalHashInformationService(new FabricationConfigurationPathsService(new FabricationConfigurationFileParsingService(logger), logger: logger), new HashService(logger), logger: logger), new JsonFileSettingsManagerService(logger: logger), logger);
+            debugInfoService = new DebugInfoService(fabricationConfigurationPathsService: new FabricationConfigurationPathsService(new FabricationConfigurationFileParsingService(logger), logger: logger), localHashInformationService:  new FabricationConfigurationLocalHashInformationService(new FabricationConfigurationPathsService(new FabricationConfigurationFileParsingService(logger), logger: logger), new HashService(logger), logger: logger), new JsonFileSettingsManagerService(logger: logger), logger);
 
             Loaded += DebugInfoWindow_Loaded;
         }
