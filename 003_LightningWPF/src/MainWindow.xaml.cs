@@ -84,9 +84,12 @@ namespace Lightning.WPF
                     await LogIn(false);
                 }
 
-                FabricationConfigurationPanel fabricationConfigurationPanel = ViewModel.FabricationConfigurationPanel;
-                SetContent(fabricationConfigurationPanel);
-                await fabricationConfigurationPanel.RegisterSharedData(User, LightningConfigurationData, ViewModel.CompanyId, ViewModel.CompanyName);
+                if (User != null)
+                {
+                    FabricationConfigurationPanel fabricationConfigurationPanel = ViewModel.FabricationConfigurationPanel;
+                    SetContent(fabricationConfigurationPanel);
+                    await fabricationConfigurationPanel.RegisterSharedData(User, LightningConfigurationData, ViewModel.CompanyId, ViewModel.CompanyName);
+                }
             }
             catch (Exception e)
             {
@@ -167,6 +170,13 @@ namespace Lightning.WPF
                     return;
                 }
 
+                // A start without an app key, a failed configuration load and LogOut all leave no
+                // CompanyId, so the configuration data is loaded here before GetUser needs it.
+                if (ViewModel.CompanyId == null)
+                {
+                    await LoadLightningConfigurationDataAsync();
+                }
+
                 // GetUser returns null when the request fails. The dereference below then throws
                 // into the catch, which logs out.
                 User = await GetUser();
@@ -179,8 +189,8 @@ namespace Lightning.WPF
             {
                 logger.LogError("Caught exception {ClassName}.{MethodName} {Message}{NewLine}{StackTrace}", nameof(MainWindow), nameof(LogIn), e.Message, Environment.NewLine, e.StackTrace);
                 restoreContent = restoreContentOnError;
-                _ = MessageBox.Show(e.Message, $"Error from {nameof(LogIn)}: {e.Message}. Additional Information in Log File."
-                    + Environment.NewLine + "You will now be logged out.");
+                _ = MessageBox.Show($"Error from {nameof(LogIn)}: {e.Message}. Additional Information in Log File."
+                    + Environment.NewLine + "You will now be logged out.", e.Message);
                 LogOut();
             }
 
@@ -219,7 +229,7 @@ namespace Lightning.WPF
             catch (Exception e)
             {
                 logger.LogError("Caught exception {ClassName}.{MethodName} {Message}{NewLine}{StackTrace}", nameof(MainWindow), nameof(LogOut), e.Message, Environment.NewLine, e.StackTrace);
-                _ = MessageBox.Show(e.Message, $"Error from {nameof(LogOut)}: {e.Message}. Additional Information in Log File.");
+                _ = MessageBox.Show($"Error from {nameof(LogOut)}: {e.Message}. Additional Information in Log File.", e.Message);
             }
 
             logger.LogInformation("Finished {ClassName}.{MethodName}", nameof(MainWindow), nameof(LogOut));

@@ -66,6 +66,14 @@ public class JobTests
             ["db_essentials_FILE_diction.ary.zip", "db_essentials_FILE_folders.map.zip", "db_essentials_FILE_map.ini.zip", "db_items_images_ITEMS.zip", "db_profiles_common_DATABASE.zip"],
             local.Keys.Order());
         Assert.Equal(local.Keys.Order(), archives.Select(a => a.CompressedFileName!).Order());
+
+        // Once the hashes are loaded, a row with no modified time leaves "Loading..." in that cell too.
+        record.LoadingHashData = true;
+        List<string?> changed = [];
+        record.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        record.LoadingHashData = false;
+        Assert.Contains(nameof(record.LocalModifiedColumnText), changed);
+        Assert.Equal("", record.LocalModifiedColumnText);
     }
 
     [Fact]

@@ -32,10 +32,14 @@ public class RuleTests
         Assert.Equal(database + "/IMAGES", paths.ImagesPath);
         Assert.Equal(database + "/COMMON", paths.CommonPath);
         Assert.Equal("", paths.MainPath);
+
+        // A Windows folder path ends in a backslash; parent-relative entries resolve the same.
+        MapPaths trailingBackslash = new FabricationConfigurationFileParsingService(logger).GetPathsFromMapIni(database + "\\");
+        Assert.Equal((database + "/Items", root + "/Shared/PROFILES"), (trailingBackslash.ItemsPath, trailingBackslash.ProfilesPath));
     }
 
     [Fact]
-    public void Compression_PacksOnlyFilteredExtensions_AndOnlyTheNamedArchivesOfAPartialUpload()
+    public void Compression_PacksOnlyFilteredExtensions_EveryFileWithoutAFilter_AndOnlyTheNamedArchivesOfAPartialUpload()
     {
         string root = SampleConfiguration();
         string target = Directory.CreateTempSubdirectory("lightning-zip").FullName + "/db_";
@@ -48,6 +52,10 @@ public class RuleTests
         using (ZipArchive database = ZipFile.OpenRead(all[0].CompressedFilePath!))
             Assert.Equal(["DATABASE/setup.map", "DATABASE/Sub/material.map"], database.Entries.Select(e => e.FullName).Order());
         Assert.Equal(["db_FILE_folders.map.zip"], partial.Select(a => a.CompressedFileName));
+
+        List<CompressedFileMetadata> unfiltered = compression.CreateCompressedFilesForDirectoriesAndFiles(target, [Path.Combine(root, "DATABASE")], [], null!, null!);
+        using (ZipArchive database = ZipFile.OpenRead(unfiltered.Single().CompressedFilePath!))
+            Assert.Equal(["DATABASE/notes.txt", "DATABASE/setup.map", "DATABASE/Sub/material.map"], database.Entries.Select(e => e.FullName).Order());
     }
 
     [Fact]

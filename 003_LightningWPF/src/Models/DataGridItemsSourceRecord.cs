@@ -118,6 +118,7 @@ public class DataGridItemsSourceRecord : INotifyPropertyChanged
 			// These computed texts depend on the loading flag, so bindings must be told to re-read
 			// them.
 			NotifyPropertyChanged(nameof(this.UploadedColumnText));
+			NotifyPropertyChanged(nameof(this.LocalModifiedColumnText));
 			NotifyPropertyChanged(nameof(this.SynchronizedColumnText));
 			NotifyPropertyChanged(nameof(this.ShowDebugButton));
 		}

@@ -135,9 +135,10 @@ public class CompressionService : ICompressionService
         {
             List<string> addedEntries = [];
             // Path.GetExtension includes the leading dot, so filter values need it too (".map",
-            // not "map"). Matching ignores case and covers every subfolder.
+            // not "map"). Matching ignores case and covers every subfolder; no filter takes every
+            // file.
             var filesToCompress = Directory.EnumerateFiles(directory, "*.*", SearchOption.AllDirectories)
-                                        .Where(s => extFilter.Contains(Path.GetExtension(s), StringComparer.OrdinalIgnoreCase))
+                                        .Where(s => extFilter == null || extFilter.Contains(Path.GetExtension(s), StringComparer.OrdinalIgnoreCase))
                                         .ToArray();
             // Relative paths are cut against the parent folder so each entry keeps the folder's
             // own name as its root. Directory "C:\cfg\Main" and file "C:\cfg\Main\DB\a.map" give

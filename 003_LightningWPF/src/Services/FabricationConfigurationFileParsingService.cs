@@ -24,7 +24,7 @@ namespace Lightning.WPF.Services
             string line;
             // rootPath is normalised to forward slashes with one trailing '/', which ParsePath
             // relies on when it joins or walks back folders.
-            rootPath = rootPath.Replace("\\", "/") + (!rootPath.EndsWith("/") ? "/" : "");
+            rootPath = rootPath.Replace("\\", "/") + (!rootPath.EndsWith("/") && !rootPath.EndsWith("\\") ? "/" : "");
             Dictionary<string, string> dicPaths = new Dictionary<string, string>()
             {
                 { "Items", "ItemsPath" },
@@ -83,7 +83,7 @@ namespace Lightning.WPF.Services
         private string ParsePath(string rootPath, string path)
         {
             string parsedPath = string.Empty;
-            path = path.Substring(1).Trim();
+            path = path.Length > 0 ? path.Substring(1).Trim() : path;
             if (path == ".")
             {
                 path = "./";
@@ -126,7 +126,7 @@ namespace Lightning.WPF.Services
 
                 parsedPath = rootPath + "/" + path;
             }
-            else if (path.ElementAt(1).Equals(':'))
+            else if (path.Length > 1 && path.ElementAt(1).Equals(':'))
             {
                 parsedPath = path;
             }

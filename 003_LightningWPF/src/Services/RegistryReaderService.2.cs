@@ -67,7 +67,7 @@ namespace Lightning.WPF.Services
         {
             logger.LogInformation($"Started {nameof(RegistryReaderService)}.{nameof(GetFabricationRegistryFoldersForRoot)}");
 
-            var autodeskFolder = root.OpenSubKey(@"SOFTWARE\Autodesk");
+            using var autodeskFolder = root.OpenSubKey(@"SOFTWARE\Autodesk");
 
             // A hive with no SOFTWARE\Autodesk key makes autodeskFolder null, and this call then
             // throws.
@@ -79,14 +79,13 @@ namespace Lightning.WPF.Services
                 .Select(subKeyName => FABRICATION_FOLDER_REGEX.Match(subKeyName).Groups[1].ToString())
                 .ToList();
 
-            // The query is deferred, so registry reads run when the caller enumerates, after
-            // GetFabricationRegistryFolders has disposed the base keys; the subkeys opened here
-            // are separate handles.
+            // The query runs before this returns, while autodeskFolder and the base keys are open;
+            // each subkey opened here is disposed once read.
             var result = fabricationFolders.Select(subKeyName =>
             {
-                var fabricatorFolder = autodeskFolder.OpenSubKey(subKeyName);
+                using var fabricatorFolder = autodeskFolder.OpenSubKey(subKeyName);
                 var fabricatorYear = FABRICATION_FOLDER_REGEX.Match(subKeyName).Groups[1].ToString();
-                var configurationFolder = fabricatorFolder.OpenSubKey("Configuration");
+                using var configurationFolder = fabricatorFolder.OpenSubKey("Configuration");
 
                 if (configurationFolder == null)
                 {
@@ -99,7 +98,7 @@ namespace Lightning.WPF.Services
 
                 var content = configurationFolder.GetSubKeyNames().Select(contentFolderKeyName =>
                 {
-                    var contentRegistryKey = configurationFolder.OpenSubKey(contentFolderKeyName);
+                    using var contentRegistryKey = configurationFolder.OpenSubKey(contentFolderKeyName);
                     return new FabricationFolderContent
                     {
                         Name = contentFolderKeyName,
@@ -126,7 +125,7 @@ namespace Lightning.WPF.Services
                     LocaleId = localeIdService.Get(fabricatorYear)
                 };
             })
-                .Where(fabricationFolder => fabricationFolder != null);
+                .Where(fabricationFolder => fabricationFolder != null).ToList();
 
             logger.LogInformation($"Finished {nameof(RegistryReaderService)}.{nameof(GetFabricationRegistryFoldersForRoot)} (before return)");
 

@@ -27,8 +27,8 @@ public class RegistryReaderService : IRegistryReaderService
 
         using RegistryKey localMachineRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using RegistryKey currentUserRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-        // Both hives use the 64-bit view, so a 32-bit process still reads 64-bit keys. Both
-        // results are lazy; ToList below runs the reads while the base keys are still open.
+        // Both hives use the 64-bit view, so a 32-bit process still reads 64-bit keys. Each root's
+        // reads run before it returns, while the base keys are still open.
         IEnumerable<FabricationFolder?> fabricationRegistryFoldersForRootLocalMachines = GetFabricationRegistryFoldersForRoot(localMachineRegistryKey);
         IEnumerable<FabricationFolder?> fabricationRegistryFoldersForRootCurrentUser = GetFabricationRegistryFoldersForRoot(currentUserRegistryKey);
         List<FabricationFolder?> fabricationRegistryFolders = fabricationRegistryFoldersForRootLocalMachines.Union(fabricationRegistryFoldersForRootCurrentUser).ToList();
@@ -55,7 +55,7 @@ public class RegistryReaderService : IRegistryReaderService
     private IEnumerable<FabricationFolder?> GetFabricationRegistryFoldersForRoot(RegistryKey root)
     {
         logger.LogInformation("Started RegistryReaderService.GetFabricationRegistryFoldersForRoot");
-        RegistryKey? autodeskFolder = root.OpenSubKey("SOFTWARE\\Autodesk");
+        using RegistryKey? autodeskFolder = root.OpenSubKey("SOFTWARE\\Autodesk");
         if (autodeskFolder == null)
         {
             return Enumerable.Empty<FabricationFolder?>();
@@ -71,8 +71,8 @@ public class RegistryReaderService : IRegistryReaderService
             return FABRICATION_FOLDER_REGEX.Match(subKeyName).Groups[1].ToString();
         }).ToList();
         var fabricationRegistryFolders = keyNames.Select((subKeyName) => {
-            RegistryKey? subKey = autodeskFolder.OpenSubKey(subKeyName)!;
-            RegistryKey? configurationFolder = subKey.OpenSubKey("Configuration");
+            using RegistryKey? subKey = autodeskFolder.OpenSubKey(subKeyName)!;
+            using RegistryKey? configurationFolder = subKey.OpenSubKey("Configuration");
             if (configurationFolder == null) {
                 return null;
             }
@@ -83,7 +83,7 @@ public class RegistryReaderService : IRegistryReaderService
             // Each Configuration subkey becomes one entry holding all its values. Only entries
             // with a Path value whose folder holds map.ini are kept.
             List<FabricationFolderContent?> fabricationFolderContents = configurationFolder.GetSubKeyNames().Select((contentFolderKeyName) => {
-                RegistryKey? contentRegistryKey = configurationFolder.OpenSubKey(contentFolderKeyName)!;
+                using RegistryKey? contentRegistryKey = configurationFolder.OpenSubKey(contentFolderKeyName)!;
                 FabricationFolderContent? content = new() {
                     Name = contentFolderKeyName,
                     RegistryKey = contentRegistryKey.Name,
@@ -110,14 +110,14 @@ public class RegistryReaderService : IRegistryReaderService
                 LocaleId = localeIdService.Get(fabricationFolderYear)!
             };
             return fabricationFolder;
-        }).Where((fabricationFolder) => { return fabricationFolder != null; });
+        }).Where((fabricationFolder) => { return fabricationFolder != null; }).ToList();
         logger.LogInformation("Finished RegistryReaderService.GetFabricationRegistryFoldersForRoot (before return)");
         // The nulls are already filtered; the operator only quiets nullability.
         return fabricationRegistryFolders!;
     }
     /// <summary>
     /// Returns the first folder holding diction.ary, or null. Example: own year "2023", known years
-    /// "2022", "2024", "2023" gives the order "2023", "2024", "2022". String ordering matches
+    /// "2022", "2024", "2023" gives the order "2023", "2022", "2024". String ordering matches
     /// numeric ordering only for years of equal length.
     /// </summary>
     private string? GetDictionAryFileFolder(string fabricationYear, List<string> fabricationFolderYears)
@@ -125,7 +125,8 @@ public class RegistryReaderService : IRegistryReaderService
         logger.LogInformation("Started RegistryReaderService.GetDictionAryFileFolder");
         // start with the Fabrication version's year and down from there, then go up if none of
         //   those are found
-        var fabricationYearsOrdered = fabricationFolderYears.Where((year) => { return year != fabricationYear; }).OrderByDescending((year) => { return year; }).ToList();
+        var fabricationYearsOrdered = fabricationFolderYears.Where((year) => { return year.CompareTo(fabricationYear) < 0; }).OrderByDescending((year) => { return year; })
+            .Concat(fabricationFolderYears.Where((year) => { return year.CompareTo(fabricationYear) > 0; }).OrderBy((year) => { return year; })).ToList();
         fabricationYearsOrdered.Insert(0, fabricationYear);
 
         string? dictionAryFileFolder = null;
