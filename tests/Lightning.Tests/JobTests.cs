@@ -36,17 +36,17 @@ public class JobTests
         var settingsManager = Services().GetRequiredService<ISettingsManagerService>();
         var viewModel = new SettingsViewModel(settingsManager)
         {
-            OpenAPSolnoRenURL = "http://127.0.0.1:5999",
+            OpenAPIServerURL = "http://127.0.0.1:5999",
             OpenAPIAppKey = "edited-key",
             DebugMode = true
         };
 
         viewModel.SaveSettings();
         LightningSettingsDataModel saved = settingsManager.GetSettings();
-        viewModel.RestoreDefaultSettingsAsync();
+        viewModel.RestoreDefaultSettings();
 
         Assert.Equal(("http://127.0.0.1:5999", "edited-key", true), (saved.OpenAPIServerURL, saved.OpenAPIAppKey, saved.DebugMode));
-        Assert.Equal(new LightningSettingsDataModel().OpenAPIServerURL, viewModel.OpenAPSolnoRenURL);
+        Assert.Equal(new LightningSettingsDataModel().OpenAPIServerURL, viewModel.OpenAPIServerURL);
         Assert.Null(viewModel.OpenAPIAppKey);
         Assert.False(viewModel.DebugMode);
     }

@@ -53,14 +53,14 @@ public class FileLogger : ILogger
     /// </summary>
     public static string GetLogFolder()
     {
-        string valrelioLightningDocumentsFolder = Path.Join(Constants.AppDataFolderPath, "VALRELIO Lightning");
+        string valrelioLightningAppDataFolder = Path.Join(Constants.AppDataFolderPath, Constants.AppName);
 
-        if (!Directory.Exists(valrelioLightningDocumentsFolder))
+        if (!Directory.Exists(valrelioLightningAppDataFolder))
         {
-            Directory.CreateDirectory(valrelioLightningDocumentsFolder);
+            Directory.CreateDirectory(valrelioLightningAppDataFolder);
         }
 
-        string logFolderPath = Path.Join(valrelioLightningDocumentsFolder, "Logs");
+        string logFolderPath = Path.Join(valrelioLightningAppDataFolder, "Logs");
 
         // Create Logs folder if it doesn't exist
         if (!Directory.Exists(logFolderPath))

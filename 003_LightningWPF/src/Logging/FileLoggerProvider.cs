@@ -16,7 +16,7 @@ namespace Lightning.WPF.Logging
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool v)
+        protected virtual void Dispose(bool disposing)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace Lightning.WPF.Models;
 /// </summary>
 public class SettingsViewModel : INotifyPropertyChanged
 {
-	private string? openAPSolnoRenURLValue;
+	private string? openAPIServerURLValue;
     private string? openAPIAppKeyValue;
     private bool debugModeValue;
 
@@ -22,13 +22,13 @@ public class SettingsViewModel : INotifyPropertyChanged
 
 	public event PropertyChangedEventHandler? PropertyChanged;
 
-	public string? OpenAPSolnoRenURL
+	public string? OpenAPIServerURL
 	{
-		get => openAPSolnoRenURLValue;
+		get => openAPIServerURLValue;
 		set
 		{
-			openAPSolnoRenURLValue = value;
-			NotifyPropertyChanged(nameof(OpenAPSolnoRenURL));
+			openAPIServerURLValue = value;
+			NotifyPropertyChanged(nameof(OpenAPIServerURL));
 		}
 	}
 
@@ -62,7 +62,7 @@ public class SettingsViewModel : INotifyPropertyChanged
 	{
 		var settings = settingsManagerService.GetSettings();
 
-		OpenAPSolnoRenURL = settings.OpenAPIServerURL;
+		OpenAPIServerURL = settings.OpenAPIServerURL;
 		OpenAPIAppKey = settings.OpenAPIAppKey;
 		DebugMode = settings.DebugMode;
 	}
@@ -73,14 +73,14 @@ public class SettingsViewModel : INotifyPropertyChanged
 		// saving.
 		var settings = settingsManagerService.GetSettings();
 
-		settings.OpenAPIServerURL = OpenAPSolnoRenURL;
+		settings.OpenAPIServerURL = OpenAPIServerURL;
 		settings.OpenAPIAppKey = OpenAPIAppKey;
 		settings.DebugMode = DebugMode;
 
 		SaveSettings(settings);
 	}
 
-	internal void RestoreDefaultSettingsAsync()
+	internal void RestoreDefaultSettings()
 	{
 		// Defaults come from a new data model. The view then reloads from the service, so it shows
 		// what was stored.

@@ -71,9 +71,9 @@ public class DataGridItemsSourceService : IDataGridItemsSourceService
             if (!processed.Contains(record))
             {
                 // Get all records that point to the same directory
-                var dictionaryNormalizedPath = Path.GetFullPath(record.GetPath());
+                var normalizedPath = Path.GetFullPath(record.GetPath());
 
-                var samePathRecords = dataGridItemsSourceRecords.Where(r => Path.GetFullPath(r.GetPath()) == dictionaryNormalizedPath).ToList();
+                var samePathRecords = dataGridItemsSourceRecords.Where(r => Path.GetFullPath(r.GetPath()) == normalizedPath).ToList();
 
                 samePathRecords.ForEach(r =>
                 {

@@ -66,9 +66,9 @@ public class DataGridItemsSourceService(
             }
 
             // Normalize the path for the comparison.
-            var dictionaryNormalizedPath = Path.GetFullPath(record.GetPath());
+            var normalizedPath = Path.GetFullPath(record.GetPath());
             // Collect all records that share the normalized path.
-            List<DataGridItemsSourceRecord> samePathRecords = [.. dataGridItemsSourceRecords.Where(r => Path.GetFullPath(r.GetPath()) == dictionaryNormalizedPath)];
+            List<DataGridItemsSourceRecord> samePathRecords = [.. dataGridItemsSourceRecords.Where(r => Path.GetFullPath(r.GetPath()) == normalizedPath)];
 
             samePathRecords.ForEach(r =>
             {
@@ -109,8 +109,7 @@ public class DataGridItemsSourceService(
         // so the first record's URL serves for all of them.
         var lightningApiUrl = dataGridItemsSourceRecords!.First().LightningConfigurationData!.LightningApiUrl!;
 
-        var serverHashInformationList = await fabricationConfigurationServerHashInformationService.GetServerConfigurationHashesAsync(lightningApiUrl, companyId);
-        var serverHashes = serverHashInformationList;
+        var serverHashes = await fabricationConfigurationServerHashInformationService.GetServerConfigurationHashesAsync(lightningApiUrl, companyId);
 
 
         // process source records by Task

@@ -41,13 +41,13 @@ public class DebugInfoService(
 
         // Separators are forced to forward slashes; for example a folder of C:\Cfg gives
         // C:/Cfg/diction.ary. The value is null when no folder is set.
-        var dictionaryAryFileNoExtPath = string.IsNullOrEmpty(record.ContentItem?.DictionAryFileFolder)
+        var dictionAryFilePath = string.IsNullOrEmpty(record.ContentItem?.DictionAryFileFolder)
             ? null
             : Path.Combine(record.ContentItem.DictionAryFileFolder, "diction.ary").Replace("\\", "/");
         var pathsAndFilters =
             fabricationConfigurationPathsService.GetAllFilePathsAndFiltersForFabricationDatabaseCompression(
                 record.GetPath(),
-                dictionaryAryFileNoExtPath,
+                dictionAryFilePath,
                 record.GetFileGroupName());
 
         var localHashes = await localHashInformationService.GetConfigurationLocalHashes(record);
@@ -115,13 +115,13 @@ public class DebugInfoService(
         var included = new List<string>();
         try
         {
-            var dictionaryAryFileNoExtPath = string.IsNullOrEmpty(record.ContentItem?.DictionAryFileFolder)
+            var dictionAryFilePath = string.IsNullOrEmpty(record.ContentItem?.DictionAryFileFolder)
                 ? null
                 : Path.Combine(record.ContentItem.DictionAryFileFolder, "diction.ary").Replace("\\", "/");
             var pathsAndFilters =
                 fabricationConfigurationPathsService.GetAllFilePathsAndFiltersForFabricationDatabaseCompression(
                     record.GetPath(),
-                    dictionaryAryFileNoExtPath,
+                    dictionAryFilePath,
                     record.GetFileGroupName());
 
             var fileGroupName = record.GetFileGroupName();

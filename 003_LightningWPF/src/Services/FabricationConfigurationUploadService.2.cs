@@ -10,7 +10,7 @@ namespace Lightning.WPF.Services
 {
     public class FabricationConfigurationUploadService : IFabricationConfigurationUploadService
     {
-        private readonly IFabricationConfigurationCompressionService fabricationConfigurationFileService;
+        private readonly IFabricationConfigurationCompressionService fabricationConfigurationCompressionService;
         private readonly IHashService hashService;
         private readonly IJobService jobService;
         private readonly IActivityEventService activityEventService;
@@ -18,14 +18,14 @@ namespace Lightning.WPF.Services
         private readonly ILogger logger;
 
         public FabricationConfigurationUploadService(
-            IFabricationConfigurationCompressionService fabricationConfigurationFileService,
+            IFabricationConfigurationCompressionService fabricationConfigurationCompressionService,
             IHashService hashService,
             IJobService jobService,
             IActivityEventService activityEventService,
             IFileUploadService fileUploadService,
             ILogger logger)
         {
-            this.fabricationConfigurationFileService = fabricationConfigurationFileService;
+            this.fabricationConfigurationCompressionService = fabricationConfigurationCompressionService;
             this.hashService = hashService;
             this.jobService = jobService;
             this.activityEventService = activityEventService;
@@ -162,7 +162,7 @@ namespace Lightning.WPF.Services
 
             await percentCompleteChangedCallback(0);
 
-            var originalDirectoriesAndCompressedFilePaths = await fabricationConfigurationFileService.CreateCompressedFilesForFabricationDatabaseAsync(
+            var originalDirectoriesAndCompressedFilePaths = await fabricationConfigurationCompressionService.CreateCompressedFilesForFabricationDatabaseAsync(
                 recordInformationForUpload.Path,
                 recordInformationForUpload.DictionaryFilePath,
                 recordInformationForUpload.FileGroupName,
@@ -216,12 +216,12 @@ namespace Lightning.WPF.Services
                     throw new FileNotFoundException(sourceFilePath);
                 }
 
-                var compresedFileInfo = new FileInfo(compressedFilePath);
+                var compressedFileInfo = new FileInfo(compressedFilePath);
 
                 // The InProgress event is created per file before the upload because its Id and
                 // definition Id tie the metadata post to it.
                 ActivityEvent activityEvent_UploadStart = await this.activityEventService.CreateActivityEvent(job.Id, ActivityEventType.InProgress, lightningConfigurationData.LightningApiUrl,
-                    JsonSerializer.Serialize(new { sourcePath = sourceFilePath, localHashInfo, compressedPath = compressedFilePath, length = compresedFileInfo.Length }, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }));
+                    JsonSerializer.Serialize(new { sourcePath = sourceFilePath, localHashInfo, compressedPath = compressedFilePath, length = compressedFileInfo.Length }, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }));
 
                 await fileUploadService.UploadFileInChunksAsync(recordInformationForUpload, job.Id, compressedFilePath, localHashInfo.Hash, activityEvent_UploadStart.Id, activityEvent_UploadStart.ActivityDefinitionId, lightningConfigurationData, companyId);
 

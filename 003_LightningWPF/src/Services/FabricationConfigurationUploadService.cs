@@ -24,7 +24,7 @@ namespace Lightning.WPF.Services
     /// </summary>
     public class FabricationConfigurationUploadService : IFabricationConfigurationUploadService
     {
-        private readonly IFabricationConfigurationCompressionService fabricationConfigurationFileService;
+        private readonly IFabricationConfigurationCompressionService fabricationConfigurationCompressionService;
         private readonly IHashService hashService;
 	private readonly IJobService jobService;
 	private readonly IActivityEventService activityEventService;
@@ -34,12 +34,12 @@ namespace Lightning.WPF.Services
 	private readonly IAzureBlobService azureBlobService;
 
         public FabricationConfigurationUploadService(
-            IFabricationConfigurationCompressionService fabricationConfigurationFileService,
+            IFabricationConfigurationCompressionService fabricationConfigurationCompressionService,
             IHashService hashService,
             IJobService jobService, IActivityEventService activityEventService,
             IFileUploadService fileUploadService, IDebugInfoService debugInfoService, IAzureBlobService azureBlobService, ILogger logger)
         {
-            this.fabricationConfigurationFileService = fabricationConfigurationFileService;
+            this.fabricationConfigurationCompressionService = fabricationConfigurationCompressionService;
             this.hashService = hashService;
             this.jobService = jobService;
             this.activityEventService = activityEventService;
@@ -157,7 +157,7 @@ namespace Lightning.WPF.Services
             #region Fabrication database file compression
             // Compress the fabrication database files
             List<CompressedFileMetadata> originalDirectoriesAndCompressedFilePaths =
-                await fabricationConfigurationFileService.CreateCompressedFilesForFabricationDatabaseAsync(
+                await fabricationConfigurationCompressionService.CreateCompressedFilesForFabricationDatabaseAsync(
                         recordInformationForUpload.Path,
                         recordInformationForUpload.DictionaryFilePath,
                         recordInformationForUpload.FileGroupName,

@@ -29,7 +29,7 @@ public class JobService : IJobService
         var assemblyName = Assembly.GetExecutingAssembly().GetName();
         // The platform string carries the running assembly's version, for example VALRELIO
         // Lightning 1.2.0.0.
-        var platformName = $"VALRELIO Lightning {assemblyName.Version}";
+        var platformName = $"{Constants.AppName} {assemblyName.Version}";
 
         UploadFabricationDatabaseJobMetaData uploadFabricationDatabaseJobMetaData = new()
         {

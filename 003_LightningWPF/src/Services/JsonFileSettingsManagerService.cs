@@ -23,7 +23,7 @@ namespace Lightning.WPF.Services
             this.logger = logger;
             // The folder is created here, so SaveSettings can write without checking for it; the
             // file itself is only created by the first save.
-            var settingsFolderPath = System.IO.Path.Join(Constants.AppDataFolderPath, "VALRELIO Lightning");
+            var settingsFolderPath = System.IO.Path.Join(Constants.AppDataFolderPath, Constants.AppName);
             if (!System.IO.Directory.Exists(settingsFolderPath))
             {
                 System.IO.Directory.CreateDirectory(settingsFolderPath);

@@ -199,9 +199,9 @@ namespace Lightning.WPF.Services
 
                 if (!FolderContainsDictionary(dictionAryFileFolder))
                 {
-                    using (var camDuckSubKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Autodesk\Fabrication {fabricatorYear}\CAMduct"))
+                    using (var camDuctSubKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Autodesk\Fabrication {fabricatorYear}\CAMduct"))
                     {
-                        dictionAryFileFolder = camDuckSubKey?.GetValue("InstallPath")?.ToString()?.Replace("\\", "/");
+                        dictionAryFileFolder = camDuctSubKey?.GetValue("InstallPath")?.ToString()?.Replace("\\", "/");
                     }
                 }
 

@@ -107,7 +107,7 @@ public class RegistryReaderService : IRegistryReaderService
                 Name = subKeyName,
                 Year = int.Parse(FABRICATION_FOLDER_REGEX.Match(subKeyName).Groups[1].ToString()),
                 Content = fabricationFolderContents!,
-                LocaleId = localeIdService.Get(fabricationFolderYear)!
+                LocaleId = localeIdService.Get(fabricationFolderYear)
             };
             return fabricationFolder;
         }).Where((fabricationFolder) => { return fabricationFolder != null; }).ToList();

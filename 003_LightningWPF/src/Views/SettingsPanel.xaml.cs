@@ -26,7 +26,7 @@ namespace Lightning.WPF.Views
 
         private void RestoreDefaults_Click(object sender, RoutedEventArgs e)
         {
-            ViewModel.RestoreDefaultSettingsAsync();
+            ViewModel.RestoreDefaultSettings();
         }
     }
 }
